@@ -342,7 +342,7 @@ namespace ComfortCalc
                     // of 10.0 in that method is replaced too.
                     if (inst.opcode == OpCodes.Ldc_R4 && inst.OperandIs(10))
                     {
-                        inst = new CodeInstruction(OpCodes.Callvirt, RangeValueGetter);
+                        inst = new CodeInstruction(OpCodes.Call, RangeValueGetter);
                     }
                     modifiedCode.Add(inst);
                 }
@@ -381,7 +381,7 @@ namespace ComfortCalc
                     if (inst.opcode == OpCodes.Callvirt && inst.Calls(Sheltered))
                     {
                         if (IsDebug) logger.LogInfo("ignore shelter");
-                        inst = new CodeInstruction(OpCodes.Callvirt, ShelterNeededGetter);
+                        inst = new CodeInstruction(OpCodes.Call, ShelterNeededGetter);
                     }
                     // Where local 1 is followed by the constant 1, local 1 is kept and the
                     // constant is skipped. Argument 0 is loaded and getSheltered is called in its
@@ -393,7 +393,7 @@ namespace ComfortCalc
                         modifiedCode.Add(inst);
                         i++;
                         modifiedCode.Add(new CodeInstruction(OpCodes.Ldarg_0));
-                        inst = new CodeInstruction(OpCodes.Callvirt, ShelteredGetter);
+                        inst = new CodeInstruction(OpCodes.Call, ShelteredGetter);
                     }
                     modifiedCode.Add(inst);
                 }
