@@ -387,7 +387,7 @@ namespace ComfortCalc
                     // constant is skipped. Argument 0 is loaded and getSheltered is called in its
                     // place, so the added amount is 1 only while really in shelter and 0
                     // otherwise, even when Ignore Shelter lets the check pass.
-                    if (inst.opcode == OpCodes.Ldloc_1 && i > 0 && code[i + 1].opcode == OpCodes.Ldc_I4 && code[i + 1].OperandIs(1))
+                    if (inst.opcode == OpCodes.Ldloc_1 && i > 0 && code[i + 1].LoadsConstant(1))
                     {
                         if (IsDebug) logger.LogInfo("Player in Shelter -> num++");
                         modifiedCode.Add(inst);
