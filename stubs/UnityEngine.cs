@@ -122,6 +122,8 @@ namespace UnityEngine
     {
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color red => new Color(1f, 0f, 0f, 1f);
+
+        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public enum KeyCode
@@ -190,7 +192,7 @@ namespace UnityEngine
     {
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            Console.WriteLine($"label ({position.position.x}, {position.position.y}) {style.normal.textColor} size {style.fontSize} font {style.font?.name ?? "none"}: {text}");
+            Console.WriteLine($"label at ({position.position.x:0.##}, {position.position.y:0.##}) {style.normal.textColor} size {style.fontSize}: {text}");
         }
     }
 }
