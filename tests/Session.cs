@@ -24,10 +24,15 @@ public class Session
         return output;
     }
 
-    /// The first column of each label below the list's header.
-    public static string[] Rows(string output)
+    public static string[] Lines(string output, string start)
     {
-        return output.Split('\n').Where(l => l.StartsWith("label") && !l.Contains(": Piece Name"))
+        return output.Split('\n').Where(l => l.StartsWith(start)).ToArray();
+    }
+
+    /// The first column of each label below the list's header, of one colour if given.
+    public static string[] Rows(string output, string colour = "")
+    {
+        return Lines(output, "label").Where(l => l.Contains(colour) && !l.Contains(": Piece Name"))
             .Select(l => l.Substring(l.IndexOf(": ") + 2).Split('\t')[0].Trim()).ToArray();
     }
 }
