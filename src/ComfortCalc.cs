@@ -47,6 +47,7 @@ namespace ComfortCalc
 
         private static Dictionary<string, ConfigEntry<int>> allComfortPieces = new Dictionary<string, ConfigEntry<int>>();
         private static HashSet<Piece> comfortPieceSet = new HashSet<Piece>();
+        private static Dictionary<string, EventHandler> comfortHandlers = new Dictionary<string, EventHandler>();
 
         private static int count = 0;
         private static float fixedUpdateCount;
@@ -413,7 +414,10 @@ namespace ComfortCalc
             private static void Postfix()
             {
                 // Cleared first so a repeated Awake rebuilds the sets instead of adding to them.
-                // Dictionary.Add throws on a key already present.
+                // Dictionary.Add throws on a key already present. Bind hands back the same entries,
+                // so their earlier handlers are taken off before new ones are added.
+                foreach (var handler in comfortHandlers) allComfortPieces[handler.Key].SettingChanged -= handler.Value;
+                comfortHandlers.Clear();
                 comfortPieceSet.Clear();
                 allComfortPieces.Clear();
                 var comfortPieces = ZNetScene.instance.m_prefabs.FindAll(p => p.GetComponent<Piece>()?.m_comfort > 0);
@@ -425,16 +429,18 @@ namespace ComfortCalc
                     // is the prefab's own comfort, so an unedited entry changes nothing.
                     var comfortConfig = mod.Config.Bind("6. Comfort Settings", Localization.instance.Localize(piece.m_name).Replace("'", "").Replace("\"", ""), piece.m_comfort);
 
-                    comfortConfig.SettingChanged += (config, e) =>
+                    EventHandler settingChanged = (config, e) =>
                     {
                         // Updates placed pieces with that name and the prefab itself, so existing
                         // and later-built pieces both get the new value.
                         FindObjectsOfType<Piece>().Where(p => p.m_name == piece.m_name).ToList().ForEach(p => p.m_comfort = comfortConfig.Value);
                         piece.m_comfort = comfortConfig.Value;
                     };
+                    comfortConfig.SettingChanged += settingChanged;
                     // A value saved in the config overrides the prefab at load.
                     piece.m_comfort = comfortConfig.Value;
                     allComfortPieces.Add(piece.m_name, comfortConfig);
+                    comfortHandlers.Add(piece.m_name, settingChanged);
                 }
             }
         }
