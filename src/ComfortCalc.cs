@@ -232,11 +232,10 @@ namespace ComfortCalc
             if (showMissingComfortPieces.Value && gainedComfortPieces.Count > 0)
             {
                 var output = new List<Piece>();
-                output.Clear();
                 output.AddRange(gainedComfortPieces);
                 output.AddRange(missingComfortPieces);
                 // Ordered by comfort group enum value, then comfort, then name.
-                output = output.OrderBy(x => (int)x.m_comfortGroup).ThenBy(x => x.m_comfort).ThenBy(x => x.m_name).ToList();
+                output = output.OrderBy(x => x.m_comfortGroup).ThenBy(x => x.m_comfort).ThenBy(x => x.m_name).ToList();
                 if (output.Count > 0)
                 {
                     // Column width is the longest localized name, used as the left alignment in
